@@ -15,8 +15,6 @@ public class AgentService
 {
     private readonly AgentConfig _config;
     private readonly ClientWebSocket _socket = new();
-    // ClientWebSocket allows one send at a time; chat and disconnect can come close together.
-    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     public event Action<string>? OnViewerConnected;
     public event Action<string, string>? OnChatMessage;
@@ -93,17 +91,9 @@ public class AgentService
         OnDisconnected?.Invoke();
     }
 
+    // ClientWebSocket queues whole messages itself, so a chat and a disconnect may overlap. Async,
+    // so that every failure lands in the task rather than in the caller.
     private async Task SendAsync(object frame)
-    {
-        byte[] json = JsonSerializer.SerializeToUtf8Bytes(frame);
-        await _sendLock.WaitAsync();
-        try
-        {
-            await _socket.SendAsync(json, WebSocketMessageType.Text, true, CancellationToken.None);
-        }
-        finally
-        {
-            _sendLock.Release();
-        }
-    }
+        => await _socket.SendAsync(JsonSerializer.SerializeToUtf8Bytes(frame), WebSocketMessageType.Text, true,
+            CancellationToken.None);
 }
