@@ -114,12 +114,12 @@ public class AgentConfig
 
     // ── DPAPI encrypt/decrypt 
 
-    private static byte[] Protect(byte[] data) => ProtectedData.Protect(data, null, DataProtectionScope.LocalMachine);
+    private static byte[] Protect(byte[] data) => ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser);
     /// <summary>
-    /// LocalMachine scope means any account on this machine can decrypt the file, but it cannot be
-    /// decrypted on another machine.
+    /// CurrentUser scope means only the account that saved the file can decrypt it, and only on
+    /// this machine, though other accounts can read the file itself under ProgramData.
     /// </summary>
-    private static byte[] Unprotect(byte[] data) => ProtectedData.Unprotect(data, null, DataProtectionScope.LocalMachine);
+    private static byte[] Unprotect(byte[] data) => ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser);
 
     // ── Save / Load 
     public void Save()
