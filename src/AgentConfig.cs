@@ -48,9 +48,7 @@ public class AgentConfig
                 if (appPath.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
                     appPath = Path.ChangeExtension(appPath, ".exe");
             }
-            if (string.IsNullOrEmpty(appPath)
-                )
-                return;
+            if (string.IsNullOrEmpty(appPath)) return;
             // The value is quoted so a path with spaces still starts correctly. If the Run key
             // cannot be opened, the write is skipped quietly and the shortcut below is still made.
             using (var key = Registry.CurrentUser.OpenSubKey(StartupKeyPath, writable: true))
