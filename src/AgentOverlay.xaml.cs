@@ -123,7 +123,7 @@ public partial class AgentOverlay : Window
             Background = isMe
                 ? new SolidColorBrush(Color.FromRgb(0x0d, 0x72, 0xc4))
                 : new SolidColorBrush(Color.FromRgb(0x0f, 0x28, 0x41)),
-            HorizontalAlignment = isMe ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Left
+            HorizontalAlignment = isMe ? HorizontalAlignment.Right : HorizontalAlignment.Left
         };
 
         var sp = new StackPanel();
